@@ -18,9 +18,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 
