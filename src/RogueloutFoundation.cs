@@ -231,10 +231,9 @@ namespace Roguenarok.Foundation
             foreach (ZNetPeer peer in peers)
                 if (!registered.ContainsKey(peer.m_rpc))
                 {
-                    ZNetPeer captured = peer;
                     // The closure passes the peer object along, so ReceiveRequest can check that
                     // the peer is still current for its uid.
-                    peer.m_rpc.Register<ZPackage>(RequestRpc, (rpc, package) => ReceiveRequest(captured, rpc, package));
+                    peer.m_rpc.Register<ZPackage>(RequestRpc, (rpc, package) => ReceiveRequest(peer, rpc, package));
                     registered.Add(peer.m_rpc, peer);
                 }
             // ToList takes a copy first, because entries are removed from registered inside the
@@ -592,7 +591,7 @@ namespace Roguenarok.Foundation
         {
             if (!Plugin.MenuOpen || __instance != Player.m_localPlayer) return;
             for (int i = 0; i < __args.Length; i++)
-                __args[i] = __args[i] is UnityEngine.Vector3 ? (object)UnityEngine.Vector3.zero : false;
+                __args[i] = __args[i] is Vector3 ? Vector3.zero : false;
         }
     }
 
