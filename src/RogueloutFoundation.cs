@@ -282,8 +282,8 @@ namespace Roguenarok.Foundation
             if (string.IsNullOrWhiteSpace(name)) return "Игрок";
             // Strips angle brackets, turns line breaks into spaces and cuts to 48 characters; for
             // example "<b>Bob</b>" becomes "bBob/b".
-            return (name.Replace("<", "").Replace(">", "").Replace("\n", " ").Replace("\r", " "))
-                .Substring(0, Math.Min(48, name.Replace("<", "").Replace(">", "").Replace("\n", " ").Replace("\r", " ").Length));
+            string cleaned = name.Replace("<", "").Replace(">", "").Replace("\n", " ").Replace("\r", " ");
+            return cleaned.Substring(0, Math.Min(48, cleaned.Length));
         }
 
         private void UpdateClient(ZNet net)
